@@ -7,6 +7,7 @@ using System.Net.Http;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
@@ -156,5 +157,186 @@ static class LauncherSelfUpdate
             MessageBox.Show("Launcher update could not finish. Your game files and saves were not changed.\n\n" + error.Message + "\n\nYou can still use the game EXE directly. A previous-launcher.exe backup is kept if replacement completed.", "Fun's Gun launcher update", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
         }
         return true;
+    }
+}
+
+static class Program
+{
+    [STAThread]
+    static void Main(string[] args)
+    {
+        if (LauncherSelfUpdate.Handle(args)) return;
+        Application.EnableVisualStyles();
+        Application.Run(new LauncherForm());
+    }
+}
+
+sealed class LauncherForm : Form
+{
+    internal const string Game = "Fun's Gun";
+    internal const string Launcher = Game + " launcher";
+    static readonly HttpClient Http = new HttpClient();
+    internal readonly LauncherState State = LauncherData.Load();
+    internal readonly Label Installed = new Label { Bounds = new Rectangle(12, 12, 460, 20) };
+    internal readonly TextBox Feed = new TextBox { Bounds = new Rectangle(12, 58, 460, 22), BackColor = Color.FromArgb(49, 63, 79), ForeColor = Color.White, BorderStyle = BorderStyle.FixedSingle };
+    internal readonly CheckBox VR = new CheckBox { Text = "VR", Bounds = new Rectangle(12, 88, 100, 22) };
+    internal readonly Label Status = new Label { Bounds = new Rectangle(12, 160, 460, 40) };
+    readonly LauncherButton play, rollBack;
+
+    public LauncherForm()
+    {
+        Text = Launcher + " " + LauncherData.Version;
+        ClientSize = new Size(484, 210);
+        FormBorderStyle = FormBorderStyle.FixedSingle;
+        MaximizeBox = false;
+        BackColor = Color.FromArgb(25, 33, 44);
+        ForeColor = Color.FromArgb(220, 228, 236);
+        Feed.Text = State.FeedUrl;
+        VR.Checked = State.VR;
+        VR.CheckedChanged += async (sender, e) => await Run(SaveVR);
+        Controls.AddRange(new Control[] { Installed, new Label { Text = "Game feed address", Bounds = new Rectangle(12, 38, 460, 18) }, Feed, VR, Status });
+        play = Add("Play", 0, Play);
+        Add("Update game", 1, UpdateGame);
+        rollBack = Add("Roll back", 2, RollBack);
+        Add("Locate game", 3, LocateGame);
+        Add("Update launcher", 4, UpdateLauncher);
+        ShowState();
+    }
+
+    LauncherButton Add(string text, int column, Func<Task> action)
+    {
+        LauncherButton button = new LauncherButton { Text = text, Bounds = new Rectangle(12 + column * 93, 118, 88, 30), BackColor = Color.FromArgb(38, 52, 68), ForeColor = Color.White };
+        button.Click += async (sender, e) => await Run(action);
+        Controls.Add(button);
+        return button;
+    }
+
+    internal async Task Run(Func<Task> action)
+    {
+        try { await action(); }
+        catch (Exception error) { Status.Text = error.Message; }
+        ShowState();
+    }
+
+    void ShowState()
+    {
+        Installed.Text = LauncherData.Ready(State.Current) ? "Installed: " + Game + " " + State.Current.Version : "No game installed.";
+        play.Enabled = LauncherData.Ready(State.Current);
+        rollBack.Enabled = LauncherData.Ready(State.Previous);
+    }
+
+    Task SaveVR()
+    {
+        State.VR = VR.Checked;
+        LauncherData.Save(State);
+        return Task.CompletedTask;
+    }
+
+    static async Task<Release> Fetch(string feed, string product)
+    {
+        Release release = LauncherData.Json.Deserialize<Release>(await Http.GetStringAsync(LauncherData.Https(feed)));
+        if (release == null || release.product != product || release.schema != 1) throw new InvalidDataException("The feed does not hold a " + product + " release.");
+        if (!release.available) throw new InvalidDataException("No release is available right now.");
+        return release;
+    }
+
+    // The url, or each of the parts in order, is appended into the one file that bytes and
+    // sha256 describe.
+    static async Task Download(Release release, string file)
+    {
+        Uri[] addresses = Array.ConvertAll(release.parts ?? new[] { release.url }, LauncherData.Https);
+        using (FileStream output = File.Create(file))
+            foreach (Uri address in addresses)
+                using (Stream input = await Http.GetStreamAsync(address))
+                    await input.CopyToAsync(output);
+        if (new FileInfo(file).Length != release.bytes || !string.Equals(LauncherSelfUpdate.Hash(file), release.sha256, StringComparison.OrdinalIgnoreCase))
+            throw new InvalidDataException("Download verification failed.");
+    }
+
+    internal async Task UpdateGame()
+    {
+        string feed = Feed.Text;
+        Release release = await Fetch(feed, Game);
+        if (LauncherData.Ready(State.Current) && State.Current.Version == release.version)
+        {
+            State.FeedUrl = feed;
+            LauncherData.Save(State);
+            Status.Text = "The game is up to date.";
+            return;
+        }
+        string staging = Path.Combine(LauncherData.Root, "staging", Guid.NewGuid().ToString("N"));
+        try
+        {
+            string game = Path.Combine(staging, "game");
+            Directory.CreateDirectory(game);
+            string package = Path.Combine(staging, "package.zip");
+            await Download(release, package);
+            using (ZipArchive zip = ZipFile.OpenRead(package))
+                foreach (ZipArchiveEntry entry in zip.Entries)
+                {
+                    string path = LauncherData.Inside(game, entry.FullName);
+                    Directory.CreateDirectory(entry.Name.Length == 0 ? path : Path.GetDirectoryName(path));
+                    if (entry.Name.Length > 0) entry.ExtractToFile(path);
+                }
+            if (!LauncherData.ValidGame(LauncherData.Inside(game, release.executable))) throw new InvalidDataException("The package does not hold a " + Game + " game.");
+            string folder = LauncherData.Inside(Path.Combine(LauncherData.Root, "games"), release.version);
+            Directory.CreateDirectory(Path.GetDirectoryName(folder));
+            Directory.Move(game, folder);
+            State.Previous = State.Current;
+            State.Current = new InstalledGame { Version = release.version, Executable = LauncherData.Inside(folder, release.executable) };
+            State.FeedUrl = feed;
+            LauncherData.Save(State);
+            Status.Text = "Installed " + Game + " " + release.version + ". " + release.notes;
+        }
+        finally { LauncherData.CleanStaging(staging); }
+    }
+
+    internal Task Play()
+    {
+        string exe = State.Current.Executable;
+        Process.Start(new ProcessStartInfo(exe, VR.Checked ? "-vr" : "") { WorkingDirectory = Path.GetDirectoryName(exe), UseShellExecute = false }).Dispose();
+        Status.Text = "Started " + Game + " " + State.Current.Version + ".";
+        return Task.CompletedTask;
+    }
+
+    internal Task RollBack()
+    {
+        InstalledGame older = State.Previous;
+        Status.Text = "Now using " + Game + " " + older.Version + ".";
+        State.Previous = State.Current;
+        State.Current = older;
+        LauncherData.Save(State);
+        return Task.CompletedTask;
+    }
+
+    Task LocateGame()
+    {
+        using (OpenFileDialog dialog = new OpenFileDialog { Filter = Game + " (*.exe)|*.exe" })
+            if (dialog.ShowDialog(this) == DialogResult.OK) Locate(dialog.FileName);
+        return Task.CompletedTask;
+    }
+
+    internal void Locate(string file)
+    {
+        if (!LauncherData.ValidGame(file)) throw new InvalidDataException("That file is not a " + Game + " game.");
+        State.Previous = State.Current;
+        State.Current = new InstalledGame { Version = LauncherData.GameVersion(file), Executable = file };
+        LauncherData.Save(State);
+        Status.Text = "Now using " + Game + " " + State.Current.Version + ".";
+    }
+
+    internal async Task UpdateLauncher()
+    {
+        Release release = await Fetch(LauncherData.LauncherFeed, Launcher);
+        if (new Version(release.version) <= new Version(LauncherData.Version))
+        {
+            Status.Text = "The launcher is up to date.";
+            return;
+        }
+        string folder = Path.Combine(LauncherSelfUpdate.Root, Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        await Download(release, Path.Combine(folder, "download.exe"));
+        LauncherSelfUpdate.StartHelper(folder, release);
+        Close();
     }
 }
