@@ -220,8 +220,8 @@ sealed class LauncherForm : Form
 
     void ShowState()
     {
-        Installed.Text = LauncherData.Ready(State.Current) ? "Installed: " + Game + " " + State.Current.Version : "No game installed.";
         play.Enabled = LauncherData.Ready(State.Current);
+        Installed.Text = play.Enabled ? "Installed: " + Game + " " + State.Current.Version : "No game installed.";
         rollBack.Enabled = LauncherData.Ready(State.Previous);
     }
 
