@@ -15,8 +15,7 @@ sealed class LauncherButton : Button
 {
     protected override void OnPaint(PaintEventArgs e)
     {
-        Color bg = Enabled ? BackColor : Color.FromArgb(25, 33, 44);
-        e.Graphics.Clear(bg);
+        e.Graphics.Clear(Enabled ? BackColor : Color.FromArgb(25, 33, 44));
         using (Pen border = new Pen(Enabled ? Color.FromArgb(81,111,141) : Color.FromArgb(49,63,79)))
             e.Graphics.DrawRectangle(border, 0, 0, Width - 1, Height - 1);
         TextRenderer.DrawText(e.Graphics, Text, Font, ClientRectangle, Enabled ? ForeColor : Color.FromArgb(139,153,170), TextFormatFlags.EndEllipsis | TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
