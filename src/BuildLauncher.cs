@@ -91,9 +91,9 @@ static class LauncherSelfUpdate
             if (args.Length != 2) throw new InvalidDataException("Missing launcher update receipt.");
             string receiptPath = Path.GetFullPath(args[1]);
             string staging = Path.GetDirectoryName(receiptPath);
-            string roots = Path.GetFullPath(Root).TrimEnd(Path.DirectorySeparatorChar);
+            string root = Path.GetFullPath(Root).TrimEnd(Path.DirectorySeparatorChar);
             Guid receiptId;
-            if (!string.Equals(Path.GetDirectoryName(staging), roots, StringComparison.OrdinalIgnoreCase) || !Guid.TryParseExact(Path.GetFileName(staging), "N", out receiptId) || Path.GetFileName(receiptPath) != "receipt.json" || !string.Equals(Path.GetFullPath(Application.ExecutablePath), Path.Combine(staging, "updater.exe"), StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(Path.GetDirectoryName(staging), root, StringComparison.OrdinalIgnoreCase) || !Guid.TryParseExact(Path.GetFileName(staging), "N", out receiptId) || Path.GetFileName(receiptPath) != "receipt.json" || !string.Equals(Path.GetFullPath(Application.ExecutablePath), Path.Combine(staging, "updater.exe"), StringComparison.OrdinalIgnoreCase))
                 throw new InvalidDataException("Update helper must run from its own launcher staging folder.");
             // The receipt is capped at 8 KiB before it is read.
             if (new FileInfo(receiptPath).Length > 8192L) throw new InvalidDataException("Invalid launcher update receipt.");
@@ -103,7 +103,7 @@ static class LauncherSelfUpdate
             string target = Path.GetFullPath(receipt.target);
             // A target inside the staging root is refused, so one helper cannot overwrite another
             // staging copy.
-            if (target.StartsWith(roots + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Update cannot target another staging executable.");
+            if (target.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Update cannot target another staging executable.");
             try
             {
                 // GetProcessById throws ArgumentException when that process id is no longer
