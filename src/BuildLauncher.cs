@@ -240,7 +240,7 @@ sealed class LauncherForm : Form
     }
 
     // The url, or each of the parts in order, is appended into the one file that bytes and
-    // sha256 describe.
+    // sha256 describe; each caller checks them.
     static async Task Download(Release release, string file)
     {
         Uri[] addresses = Array.ConvertAll(release.parts ?? new[] { release.url }, LauncherData.Https);
@@ -248,8 +248,6 @@ sealed class LauncherForm : Form
             foreach (Uri address in addresses)
                 using (Stream input = await Http.GetStreamAsync(address))
                     await input.CopyToAsync(output);
-        if (new FileInfo(file).Length != release.bytes || !string.Equals(LauncherSelfUpdate.Hash(file), release.sha256, StringComparison.OrdinalIgnoreCase))
-            throw new InvalidDataException("Download verification failed.");
     }
 
     internal async Task UpdateGame()
@@ -270,6 +268,8 @@ sealed class LauncherForm : Form
             Directory.CreateDirectory(game);
             string package = Path.Combine(staging, "package.zip");
             await Download(release, package);
+            if (new FileInfo(package).Length != release.bytes || !string.Equals(LauncherSelfUpdate.Hash(package), release.sha256, StringComparison.OrdinalIgnoreCase))
+                throw new InvalidDataException("Download verification failed.");
             using (ZipArchive zip = ZipFile.OpenRead(package))
                 foreach (ZipArchiveEntry entry in zip.Entries)
                 {
